@@ -238,7 +238,7 @@ namespace Telbeno.Lmo.Server
             {
                 AddInTrace.WriteException(existingException);
                 //show message
-                MessageBox.Show(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleBrandValue("ConnectionError"), TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleBrandValue(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleBrandValue("MessageBoxCaption")), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleBrandValue("ConnectionError"), TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleBrandValue("MessageBoxCaption"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
             return true;
