@@ -1,0 +1,8 @@
+namespace Telbeno.Lmo.Preferences
+{
+    public interface IPreferences
+    {
+    }
+
+    public enum PreferenceCallerType { SuggestionPanel, SuggestionDialog }
+}
