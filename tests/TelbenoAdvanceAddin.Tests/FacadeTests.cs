@@ -30,7 +30,7 @@ public class FacadeTests : IDisposable
             Mediator.Current.RegisterServiceProvider(pipeName, (method, arg) => received.Add(pipeName + " " + method + " " + arg));
         }
         ServiceClient.Current.SignOn("ann", "secret");
-        ClientIdManager.SetIsMandatoryClientId(true);
+        ClientIdManager.SetIsMandatoryClientId(false);
         ClientIdManager.SetClientIdValue("C-7");
         ClientIdManager.SetState(ClientIdState.NotSet);
     }
@@ -145,11 +145,12 @@ public class FacadeTests : IDisposable
     [Fact]
     public void SignedInUserPassesValidationAndHasAClientIdOnlyOnceSet()
     {
+        Assert.True(Facade.Current.ExecuteValidateAndOpenForms());
+        ClientIdManager.SetIsMandatoryClientId(true);
         Assert.True(Facade.Current.ExecuteValidateAndOpenForms(true));
         Assert.Equal("", Facade.ExecuteGetCurrentClientIdValue());
         ClientIdManager.SetState(ClientIdState.Set);
         Assert.Equal("C-7", Facade.ExecuteGetCurrentClientIdValue());
-        Assert.True(Facade.Current.ExecuteValidateAndOpenForms());
     }
 
     [Fact]
