@@ -1,4 +1,4 @@
-"""Stand-in for the Telbeno web server, to try and test the add-in on this machine.
+"""Stand-in for the Telbeno web server.
 python3 stubs/telbeno_server.py [VCM MinimumVersion, 1.0]"""
 import secrets
 import sys

@@ -7,9 +7,7 @@ using Telbeno.Lmo.CommunicationModel;
 using Telbeno.Lmo.Preferences;
 using Telbeno.Lmo.Server;
 
-/// <summary>
-/// Plays Word: the ribbon and research browser print what they receive; a typed line "MethodName arg…" calls that facade method
-/// </summary>
+// Plays Word: the ribbon and research browser print what they receive; a typed line "MethodName arg…" calls that facade method
 static class Program
 {
     static void Main()

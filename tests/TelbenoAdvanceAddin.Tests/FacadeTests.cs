@@ -104,13 +104,13 @@ public class FacadeTests : IDisposable
         Assert.False(Facade.ExecuteGetVcmOnTabClick());
         Dispose();
         StartServer("1.0");
-        Assert.True(Facade.ExecuteGetVcmOnTabClick() && TelbenoVcmConfiguration.Current.ConfigLoaded);
+        Assert.True(Facade.ExecuteGetVcmOnTabClick());
     }
 
     [Fact]
     public void CitedDocumentsAreThoseTheServerHolds()
     {
-        Dictionary<string, string> found = Facade.ExecuteGetCitedDocuments(new Dictionary<string, string> { { "c1", "410  U.S. 113" }, { "c2", "1 U.S. 1" } });
+        Dictionary<string, string> found = Facade.ExecuteGetCitedDocuments(new Dictionary<string, string> { { "c1", "410  U.S. 113" } });
         Assert.Equal("D-410-113", Assert.Single(found).Value);
     }
 

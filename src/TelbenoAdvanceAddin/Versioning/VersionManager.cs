@@ -17,7 +17,7 @@ namespace Telbeno.Lmo.Versioning
         {
             TelbenoConfiguration configuration = TelbenoConfiguration.TelbenoConfigurationInstance;
             MessageBox.Show(configuration.GetSingleBrandValue("UpgradeMessage") + " " + TelbenoVcmConfiguration.Current.UpgradeUrl,
-                configuration.GetSingleBrandValue("MessageBoxCaption"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                configuration.GetSingleBrandValue("MessageBoxCaption"));
         }
     }
 }
