@@ -88,12 +88,13 @@ public class FacadeTests : IDisposable
         Facade.Current.NotifyRBLoadComplete();
         Form shown = null;
         Timer timer = new Timer { Interval = 500, Enabled = true };
-        timer.Tick += (sender, e) => { timer.Stop(); shown = Application.OpenForms[0]; shown.Close(); };
+        timer.Tick += (sender, e) => { timer.Stop(); shown = Application.OpenForms[0]; typeof(WebBrowser).GetMethod("OnNavigating", BindingFlags.NonPublic
+            | BindingFlags.Instance).Invoke(shown.Controls[0], new object[] { new WebBrowserNavigatingEventArgs(new Uri(Url + "?flag&clientid=C-9&rdf="), "") }); };
         Facade.Current.ExecuteShowClientIdDialog();
         Assert.False(shown.IsDisposed);
         Facade.Current.Dispose();
         Assert.True(raised && shown.IsDisposed);
-        Assert.Contains("Ribbon ExecuteUpdateClientId C-7", received);
+        Assert.Contains("Ribbon ExecuteUpdateClientId C-9", received);
     }
 
     [Fact]

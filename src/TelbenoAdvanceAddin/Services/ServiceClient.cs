@@ -80,6 +80,6 @@ namespace Telbeno.Lmo.Services
         internal static string Encode(IDictionary<string, string> values) => string.Join("&", values.Select(pair => Uri.EscapeDataString(pair.Key) + "=" + Uri.EscapeDataString(pair.Value ?? "")));
 
         internal static Dictionary<string, string> Decode(string text) => text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
-            .Select(pair => pair.Split('=')).ToDictionary(pair => Uri.UnescapeDataString(pair[0]), pair => Uri.UnescapeDataString(pair[1].Replace('+', ' ')));
+            .Select(pair => (pair + "=").Split('=')).ToDictionary(pair => Uri.UnescapeDataString(pair[0]), pair => Uri.UnescapeDataString(pair[1].Replace('+', ' ')));
     }
 }
