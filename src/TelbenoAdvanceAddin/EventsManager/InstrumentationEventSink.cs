@@ -8,7 +8,7 @@ namespace Telbeno.Lmo.EventsManager
         public static void InstrumentSuccessfulSignIn()
         {
             LmoEventLogger.Current.InsertEvent(Guid.NewGuid(), Guid.Empty, new LmoEventArguments { { "name", "SignIn" } });
-            LmoEventLogger.InsertEventsToUserStoratge();
+            LmoEventLogger.InsertEventsToUserStorage();
         }
     }
 }

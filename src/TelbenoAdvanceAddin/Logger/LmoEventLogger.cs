@@ -22,7 +22,7 @@ namespace Telbeno.Lmo.Logger
             events.Add(arguments);
         }
 
-        public static void InsertEventsToUserStoratge()
+        public static void InsertEventsToUserStorage()
         {
             for (; Current.events.Count > 0; Current.events.RemoveAt(0))
             {

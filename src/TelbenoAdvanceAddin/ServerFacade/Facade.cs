@@ -76,7 +76,7 @@ namespace Telbeno.Lmo.Server
         {
             LmoEventArguments eventArguments = LmoEventLogger.Current.PreparePinEventArguments(e.Pin, e.Pin.DocumentId);
             LmoEventLogger.Current.InsertEvent(Guid.NewGuid(), e.Pin.ParentEventId, eventArguments);
-            LmoEventLogger.InsertEventsToUserStoratge();
+            LmoEventLogger.InsertEventsToUserStorage();
         }
 
 
