@@ -246,7 +246,7 @@ namespace Telbeno.Lmo.Server
 
         public static string ExecuteGetDeliveryUrl(string url, string pinId, string notesPreview)
         {
-            string deleiveryImageUrl = string.Empty;
+            string deliveryImageUrl = string.Empty;
             try
             {
                 string notesValue = notesPreview;
@@ -257,14 +257,14 @@ namespace Telbeno.Lmo.Server
                 }
 
 
-                deleiveryImageUrl = ServiceClient.Current.PostDeliveryUrl(url, notesValue);
+                deliveryImageUrl = ServiceClient.Current.PostDeliveryUrl(url, notesValue);
             }
             catch (TelbenoServiceException existingException)
             {
                 AddInTrace.WriteException(existingException);
-                return deleiveryImageUrl;
+                return deliveryImageUrl;
             }
-            return deleiveryImageUrl;
+            return deliveryImageUrl;
 
 
         }
@@ -285,17 +285,17 @@ namespace Telbeno.Lmo.Server
 
         public static string ExecuteGetDownloadXml(string url)
         {
-            string deleiveryImageUrl = string.Empty;
+            string downloadXml = string.Empty;
             try
             {
-                deleiveryImageUrl = ServiceClient.Current.GetDownloadXml(url);
+                downloadXml = ServiceClient.Current.GetDownloadXml(url);
             }
             catch (TelbenoServiceException existingException)
             {
                 AddInTrace.WriteException(existingException);
-                return deleiveryImageUrl;
+                return downloadXml;
             }
-            return deleiveryImageUrl;
+            return downloadXml;
         }
 
         public static bool ExecuteDownloadFile(string fileName, string downloadUrl)
