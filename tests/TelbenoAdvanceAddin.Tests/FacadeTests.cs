@@ -157,7 +157,7 @@ public class FacadeTests : IDisposable
     [Fact]
     public void CookieDeletionTickSignsOutAndClearsTheClientId()
     {
-        MethodInfo tick = typeof(Facade).GetMethod("m_CookieDeletionTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+        MethodInfo tick = typeof(Facade).GetMethod("m_CookieDeletionTimer_Tick", BindingFlags.NonPublic | BindingFlags.Instance);
         tick.Invoke(Facade.Current, new object[] { null, EventArgs.Empty });
         tick.Invoke(Facade.Current, new object[] { null, EventArgs.Empty });
         Assert.Equal("Ribbon ExecuteUpdateClientId |ResearchBrowser ExecuteUpdateClientId ", string.Join("|", received));

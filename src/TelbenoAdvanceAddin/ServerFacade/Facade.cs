@@ -450,7 +450,7 @@ namespace Telbeno.Lmo.Server
         {
             double clientIdExpirationPeriod = double.TryParse(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("CookieDeletionInterval"), out clientIdExpirationPeriod) ? clientIdExpirationPeriod : 17700000;
             m_CookieDeletionTimer.Interval = TimeSpan.FromMilliseconds(clientIdExpirationPeriod);
-            m_CookieDeletionTimer.Tick += new EventHandler(m_CookieDeletionTimer_Elapsed);
+            m_CookieDeletionTimer.Tick += new EventHandler(m_CookieDeletionTimer_Tick);
             m_CookieDeletionTimer.Start();
 
         }
@@ -460,7 +460,7 @@ namespace Telbeno.Lmo.Server
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void m_CookieDeletionTimer_Elapsed(object sender, EventArgs e)
+        private void m_CookieDeletionTimer_Tick(object sender, EventArgs e)
         {
             try
             {
