@@ -436,9 +436,9 @@ namespace Telbeno.Lmo.Server
             Mediator.Current.SendMessageToResearchBrowser("ExecuteShowResearchBrowser");
         }
 
-        private static void WriteClientIdFlag(bool isMandatoryClientid)
+        private static void WriteClientIdFlag(bool isMandatoryClientId)
         {
-            ClientIdManager.SetIsMandatoryClientId(isMandatoryClientid);
+            ClientIdManager.SetIsMandatoryClientId(isMandatoryClientId);
         }
 
         #region Private methods
